@@ -44,12 +44,18 @@ namespace Int.BELTALIA.SiteManagement.Client
             if (_s3Client == null) _s3Client = new AmazonS3Client(SessionCredentials.Credentials);
 
 
-            var response = await _s3Client.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request() { BucketName = _config.BucketName, Prefix = prefix });
-            response.S3Objects.ForEach((s3Ojbect) =>
+            var request = new Amazon.S3.Model.ListObjectsV2Request() { BucketName = _config.BucketName, Prefix = prefix };
+            Amazon.S3.Model.ListObjectsV2Response response;
+            do
             {
-                if (s3Ojbect.Key != prefix)
-                    result.Add(s3Ojbect.Key);
-            });
+                response = await _s3Client.ListObjectsV2Async(request);
+                response.S3Objects.ForEach((s3Ojbect) =>
+                {
+                    if (s3Ojbect.Key != prefix)
+                        result.Add(s3Ojbect.Key);
+                });
+                request.ContinuationToken = response.NextContinuationToken;
+            } while (response.IsTruncated);
             return result;
         }
 
@@ -106,9 +112,6 @@ namespace Int.BELTALIA.SiteManagement.Client
             {
                 throw e;
             }
-            catch (Exception)
-            {
-            }
             return bytes;
         }
 
@@ -131,9 +134,6 @@ namespace Int.BELTALIA.SiteManagement.Client
             {
                 throw new System.Security.Authentication.AuthenticationException(e.Message);
             }
-            catch (Exception)
-            {
-            }
             return availableLanguages;
         }
 
@@ -146,7 +146,7 @@ namespace Int.BELTALIA.SiteManagement.Client
                 var response = await _s3Client.GetObjectAsync(new Amazon.S3.Model.GetObjectRequest { BucketName = _config.BucketName, Key = key });
                 return response;
             }
-            catch (Exception)
+            catch (AmazonS3Exception e) when (e.ErrorCode == "NoSuchKey")
             {
                 return null;
             }

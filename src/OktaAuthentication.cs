@@ -130,7 +130,7 @@ namespace Int.BELTALIA.SiteManagement.Client
                 {
                     var loRes = await this.SignIn();
                     var role = await this.AssumeRole();
-                    result = false;
+                    result = role == null;
                 }
                 catch {
                     result = true;
@@ -148,9 +148,8 @@ namespace Int.BELTALIA.SiteManagement.Client
             try
             {
                 AWSConfigs.RegionEndpoint = _params.AwsRegion;
-                var serviceClient = new AmazonSecurityTokenServiceClient(new AnonymousAWSCredentials(), _params.AwsRegion);
-
-                response = await this.AssumeRole(serviceClient);
+                using (var serviceClient = new AmazonSecurityTokenServiceClient(new AnonymousAWSCredentials(), _params.AwsRegion))
+                    response = await this.AssumeRole(serviceClient);
             }
             catch (InvalidIdentityTokenException e)
             {

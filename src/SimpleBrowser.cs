@@ -100,13 +100,14 @@ namespace Int.BELTALIA.SiteManagement.Client
         /// <summary>
         /// Two contexts are requested because the flow takes two hits: the redirect with the query
         /// string, then the follow-up request that gets the closing page. Only the first wait has
-        /// no time limit, so an abandoned sign-in waits until the listener fails.
+        /// no time limit, so an abandoned sign-in waits until the caller cancels the token.
         /// </summary>
         public async Task<BrowserResult> InvokeAsync(BrowserOptions options, CancellationToken cancellationToken = default)
         {
+            HttpListener httpListener = new HttpListener();
+            queryStringResult = null;
             try
             {
-                HttpListener httpListener = new HttpListener();
                 httpListener.Prefixes.Add(redirectUri);
                 httpListener.Start();
                 Console.WriteLine("Listening...");
@@ -120,48 +121,54 @@ namespace Int.BELTALIA.SiteManagement.Client
                 var psi = new ProcessStartInfo(options.StartUrl) { UseShellExecute = true };
                 Process.Start(psi);
                 Console.WriteLine("Waiting for request to be processed asyncronously. 1");
-                await WaitHandleAsTask(ar.AsyncWaitHandle, Timeout.InfiniteTimeSpan);
+                await WaitHandleAsTask(ar.AsyncWaitHandle, Timeout.InfiniteTimeSpan, cancellationToken);
                 Console.WriteLine("Request processed asyncronously. 1");
                 Console.WriteLine("Waiting for request to be processed asyncronously. 2");
                 //// have to check for the second callback because apparently only the second one provides access to anything of value
-                await WaitHandleAsTask(ar2.AsyncWaitHandle, new TimeSpan(0, 0, 1));
+                await WaitHandleAsTask(ar2.AsyncWaitHandle, new TimeSpan(0, 0, 1), cancellationToken);
                 Console.WriteLine("Request processed asyncronously. 2");
-                await WaitHandleAsTask(resultAvailable, new TimeSpan(0, 0, 1));
+                await WaitHandleAsTask(resultAvailable, new TimeSpan(0, 0, 1), cancellationToken);
                 Console.WriteLine("result available");
                 // Success is returned with whatever queryStringResult holds, which stays null if
                 // the callback never saw a query string.
-                httpListener.Close();
                 return new BrowserResult { Response = queryStringResult, ResultType = BrowserResultType.Success };
             }
             catch (TaskCanceledException ex)
             {
+                // a redirect already captured is the sign-in's answer, even if the closing page came late
+                if (queryStringResult != null) return new BrowserResult { Response = queryStringResult, ResultType = BrowserResultType.Success };
                 return new BrowserResult { ResultType = BrowserResultType.Timeout, Error = ex.Message };
             }
             catch (Exception ex)
             {
                 return new BrowserResult { ResultType = BrowserResultType.UnknownError, Error = ex.Message };
             }
+            finally
+            {
+                httpListener.Close();
+            }
         }
         /// <summary>
-        /// Adapts a WaitHandle to a Task: a signal completes it and a timeout cancels it. The wait
-        /// is registered to run once, and it is unregistered when the task finishes.
+        /// Adapts a WaitHandle to a Task: a signal completes it, a timeout or the token cancels it. The
+        /// wait is registered to run once, and it is unregistered when the task finishes.
         /// </summary>
-        private static Task WaitHandleAsTask(WaitHandle handle, TimeSpan timeout)
+        private static Task WaitHandleAsTask(WaitHandle handle, TimeSpan timeout, CancellationToken cancellationToken)
         {
             var tcs = new TaskCompletionSource<object>();
+            var cancellation = cancellationToken.Register(() => tcs.TrySetCanceled());
             var registration = ThreadPool.RegisterWaitForSingleObject(handle, (state, timedOut) =>
             {
                 var localTcs = (TaskCompletionSource<object>)state;
                 if (timedOut)
                 {
-                    localTcs.SetCanceled();
+                    localTcs.TrySetCanceled();
                 }
                 else
                 {
-                    localTcs.SetResult(null);
+                    localTcs.TrySetResult(null);
                 }
             }, tcs, timeout, true);
-            tcs.Task.ContinueWith((_, state) => ((RegisteredWaitHandle)state).Unregister(null), registration, TaskScheduler.Default);
+            tcs.Task.ContinueWith((_, state) => { ((RegisteredWaitHandle)state).Unregister(null); cancellation.Dispose(); }, registration, TaskScheduler.Default);
             return tcs.Task;
         }
 

@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -92,6 +93,24 @@ namespace Int.BELTALIA.SiteManagement.Client.Tests
             Assert.False(string.IsNullOrEmpty(SessionCredentials.Credentials.GetCredentials().Token));
             Assert.True(SessionCredentials.Expiration > DateTime.Now);
             Assert.False(await okta.IsLoginRequired());
+
+            // expired, and neither a refresh token nor a browser to sign in again
+            SessionCredentials.Expiration = DateTime.Now.AddMinutes(-1);
+            SessionCredentials.LoginResult = null;
+            Assert.True(await new OktaAuthentication(new TestHost(withBrowser: false)).IsLoginRequired());
+        }
+
+        [Fact]
+        public async Task AbandonedSignInEndsOnCancelAndFreesThePort()
+        {
+            var browser = new SimpleBrowser(8630, 8631);
+            // the browser goes elsewhere and never comes back to the listener
+            for (var attempt = 0; attempt < 2; attempt++)
+            {
+                var invoke = browser.InvokeAsync(new BrowserOptions("http://127.0.0.1:9/", browser.RedirectUri), new CancellationTokenSource(500).Token);
+                Assert.Same(invoke, await Task.WhenAny(invoke, Task.Delay(10000)));
+                Assert.Equal(BrowserResultType.Timeout, invoke.Result.ResultType);
+            }
         }
     }
 
@@ -249,6 +268,11 @@ namespace Int.BELTALIA.SiteManagement.Client.Tests
             await s3.DownloadDLSUpdate("flash-suite-2.10.0.upd", target);
             Assert.Equal("flash suite 2.10.0 update\n", File.ReadAllText(target));
             Assert.Null(await s3.GetFlashImage("flash/prd/missing.img"));
+
+            // a failed read is not a missing file
+            var wrongBucket = new AWSS3Integration(new AWSIntegrationConfig { BucketName = "no-such-bucket" });
+            await Assert.ThrowsAsync<AmazonS3Exception>(() => wrongBucket.GetFlashImage("flash/prd/wizard-a.img"));
+            await Assert.ThrowsAsync<AmazonS3Exception>(() => wrongBucket.GetAvailableLanguages());
         }
     }
 }
