@@ -49,10 +49,10 @@ namespace Int.BELTALIA.SiteManagement.Client
             do
             {
                 response = await _s3Client.ListObjectsV2Async(request);
-                response.S3Objects.ForEach((s3Ojbect) =>
+                response.S3Objects.ForEach((s3Object) =>
                 {
-                    if (s3Ojbect.Key != prefix)
-                        result.Add(s3Ojbect.Key);
+                    if (s3Object.Key != prefix)
+                        result.Add(s3Object.Key);
                 });
                 request.ContinuationToken = response.NextContinuationToken;
             } while (response.IsTruncated);

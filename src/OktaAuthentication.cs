@@ -159,10 +159,10 @@ namespace Int.BELTALIA.SiteManagement.Client
             return response;
         }
 
-        internal async Task<AssumeRoleWithWebIdentityResponse> AssumeRole(AmazonSecurityTokenServiceClient servicClient)
+        internal async Task<AssumeRoleWithWebIdentityResponse> AssumeRole(AmazonSecurityTokenServiceClient serviceClient)
         {
 
-            var response = await servicClient.AssumeRoleWithWebIdentityAsync(new AssumeRoleWithWebIdentityRequest
+            var response = await serviceClient.AssumeRoleWithWebIdentityAsync(new AssumeRoleWithWebIdentityRequest
             {
                 DurationSeconds = _params.SessionLifetime,
                 RoleSessionName = CurrentLoginResult.UserSub,
