@@ -128,7 +128,7 @@ namespace Int.BELTALIA.SiteManagement.Client
             {
                 try
                 {
-                    var loRes = await this.SignIn();
+                    await this.SignIn();
                     var role = await this.AssumeRole();
                     result = role == null;
                 }

@@ -206,8 +206,7 @@ namespace Int.BELTALIA.SiteManagement.Client
             {
                 Console.WriteLine("ListenerCallback querystring has no keys, we are done");
                 // fill output stream with success html
-                var htmlToSend = htmlContent;
-                var htmlAsBytes = Encoding.UTF8.GetBytes(htmlToSend);
+                var htmlAsBytes = Encoding.UTF8.GetBytes(htmlContent);
                 // The length must be set before writing, because HttpListener sends the headers on
                 // the first write.
                 response.ContentLength64 = htmlAsBytes.Length;
