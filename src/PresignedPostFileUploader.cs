@@ -2,6 +2,7 @@ using Int.BELTALIA.SiteManagement.Client.models;
 using RestSharp;
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
 
@@ -14,7 +15,7 @@ namespace Int.BELTALIA.SiteManagement.Client
         {
             restClient = new RestClient(baseUrl);
             restClient.ThrowOnAnyError = true;
-            restClient.Timeout = -1;
+            restClient.Timeout = Timeout.Infinite;
         }
         public PresignedPostFileUploader(IRestClient restClient)
         {

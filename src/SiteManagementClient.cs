@@ -3,6 +3,7 @@ using RestSharp;
 using System;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Int.BELTALIA.SiteManagement.Client
@@ -65,12 +66,12 @@ namespace Int.BELTALIA.SiteManagement.Client
         public bool DealerIdentityValidated { get; private set; }
 
         /// <summary>
-        /// Timeout -1 means no timeout. The headers are added to the request itself, so reusing a
+        /// Timeout.Infinite means no timeout. The headers are added to the request itself, so reusing a
         /// request object would add them twice.
         /// </summary>
         private async Task<IRestResponse<T>> ExecuteAsync<T>(RestRequest request)
         {
-            restClient.Timeout = -1;
+            restClient.Timeout = Timeout.Infinite;
             request.AddHeader("Authorization", "Bearer " + AccessToken);
             request.AddHeader("accept", "application/json");
             if (RestSharp.Method.POST == request.Method || RestSharp.Method.PUT == request.Method)
