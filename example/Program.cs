@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace Example
 {
     /// <summary>
-    /// Runs every job of the library once: example DEALER_NAME FEEDBACK_TEXT [ATTACHMENT...]
+    /// Runs each call of the library once: example DEALER_NAME FEEDBACK_TEXT [ATTACHMENT...]
     /// </summary>
     public static class Program
     {

@@ -53,7 +53,7 @@ namespace Int.BELTALIA.SiteManagement.Client.Tests
         public SiteManagementClient GetSiteManagementClient() { throw new NotSupportedException(); }
     }
 
-    public class SignInJobTests
+    public class SignInTests
     {
         internal static async Task<OktaAuthentication> SignInAndAssumeRole()
         {
@@ -114,7 +114,7 @@ namespace Int.BELTALIA.SiteManagement.Client.Tests
         }
     }
 
-    public class DealerJobTests
+    public class DealerTests
     {
         internal static readonly string Api = Environment.GetEnvironmentVariable("DLS_API_ENDPOINT");
 
@@ -196,12 +196,12 @@ namespace Int.BELTALIA.SiteManagement.Client.Tests
         }
     }
 
-    public class FeedbackJobTests
+    public class FeedbackTests
     {
         private static async Task<FeedbackManagementClient> RegisteredFeedbackClient()
         {
-            var client = DealerJobTests.NewUser();
-            await client.UpdateOrCreateNewDealerInstallation(DealerJobTests.Dealer("Feedback Co"));
+            var client = DealerTests.NewUser();
+            await client.UpdateOrCreateNewDealerInstallation(DealerTests.Dealer("Feedback Co"));
             var feedback = new FeedbackManagementClient(client);
             var init = await feedback.InitiateFeedbackAsync(new ApplicationMarketInfo { market = "flash" });
             Assert.False(string.IsNullOrEmpty(init.fields.XAmzSignature));
@@ -241,7 +241,7 @@ namespace Int.BELTALIA.SiteManagement.Client.Tests
         }
     }
 
-    public class StorageJobTests
+    public class StorageTests
     {
         [Fact]
         public async Task UpdatesAreFilteredByMarketAndVersion()
@@ -256,7 +256,7 @@ namespace Int.BELTALIA.SiteManagement.Client.Tests
         [Fact]
         public async Task FilesComeFromTheBucket()
         {
-            await SignInJobTests.SignInAndAssumeRole();
+            await SignInTests.SignInAndAssumeRole();
             var s3 = new AWSS3Integration(new TestHost().GetConfig(), new ApplicationMarketInfo { market = "flash" });
 
             Assert.Equal(new List<string> { "flash/prd/wizard-a.img", "flash/prd/wizard-b.img" }, await s3.GetFlashWizardList("flash/prd/"));
